@@ -222,9 +222,9 @@ namespace CopyNETFiles_WinPE
             {
                 try
                 {
-                    // The target name is the part after the last backslash. For example,
+                    // The target name is the part after the last backslash or slash. For example,
                     // "...\v2.0.50727\mscorlib.dll" becomes destination + "\mscorlib.dll".
-                    File.Copy(sourceFile, destinationDirectory + @"\" + sourceFile.Substring(sourceFile.LastIndexOf(@"\") + 1), true);
+                    File.Copy(sourceFile, destinationDirectory + @"\" + sourceFile.Substring(sourceFile.LastIndexOfAny(new char[] { '\\', '/' }) + 1), true);
                 }
                 catch (UnauthorizedAccessException e)
                 {
@@ -238,11 +238,12 @@ namespace CopyNETFiles_WinPE
             foreach (string sourceSubDirectory in Directory.GetDirectories(sourceDirectory))
             {
                 // This is a substring test on the full path, so the named folder is skipped
-                // wherever it appears in the tree, along with everything under it.
-                if (!sourceSubDirectory.Contains(@"\Microsoft.NET\Framework\v2.0.50727\Microsoft .NET Framework 2.0"))
+                // wherever it appears in the tree, along with everything under it. A '/' in the
+                // path, as Mono joins folder entries, counts as '\'.
+                if (!sourceSubDirectory.Replace('/', '\\').Contains(@"\Microsoft.NET\Framework\v2.0.50727\Microsoft .NET Framework 2.0"))
                 {
                     string subDirectory = sourceSubDirectory;
-                    string destinationSubDirectory = destinationDirectory + @"\" + sourceSubDirectory.Substring(sourceSubDirectory.LastIndexOf(@"\") + 1);
+                    string destinationSubDirectory = destinationDirectory + @"\" + sourceSubDirectory.Substring(sourceSubDirectory.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                     N_CopyDir(ref subDirectory, ref destinationSubDirectory);
                 }
             }
@@ -296,7 +297,7 @@ namespace CopyNETFiles_WinPE
         {
             Console.WriteLine("Copying File \"" + sourceFile + "\"...");
 
-            File.Copy(sourceFile, WinPEDirectory + @"\" + destinationDirectory + @"\" + sourceFile.Substring(sourceFile.LastIndexOf(@"\") + 1), true);
+            File.Copy(sourceFile, WinPEDirectory + @"\" + destinationDirectory + @"\" + sourceFile.Substring(sourceFile.LastIndexOfAny(new char[] { '\\', '/' }) + 1), true);
         }
 
         /// <summary>
