@@ -85,94 +85,94 @@ namespace CopyNETFiles_WinPE
             // image.
             try
             {
-                string symlink;
+                string source;
                 string destinationDir;
 
-                symlink = @"Assembly\GAC_MSIL";
+                source = @"Assembly\GAC_MSIL";
                 destinationDir = @"Assembly\GAC_MSIL";
-                N_CopyDirectory(ref symlink, ref destinationDir);
+                N_CopyDirectory(ref source, ref destinationDir);
 
-                symlink = @"Assembly\GAC_32";
+                source = @"Assembly\GAC_32";
                 destinationDir = @"Assembly\GAC_32";
-                N_CopyDirectory(ref symlink, ref destinationDir);
+                N_CopyDirectory(ref source, ref destinationDir);
 
-                symlink = @"Assembly\NativeImages_v2.0.50727_32";
+                source = @"Assembly\NativeImages_v2.0.50727_32";
                 destinationDir = @"Assembly\NativeImages_v2.0.50727_32";
-                N_CopyDirectory(ref symlink, ref destinationDir);
+                N_CopyDirectory(ref source, ref destinationDir);
 
-                symlink = @"Microsoft.NET\Framework";
+                source = @"Microsoft.NET\Framework";
                 destinationDir = @"Microsoft.NET\Framework";
                 // Only files directly in Framework are copied, not its version subfolders. The
                 // v2.0.50727 tree is copied next, and the v1.x folders get only the listed files.
-                N_CopyFilesInDirectory(ref symlink, ref destinationDir);
+                N_CopyFilesInDirectory(ref source, ref destinationDir);
 
-                symlink = @"Microsoft.NET\Framework\v2.0.50727";
+                source = @"Microsoft.NET\Framework\v2.0.50727";
                 destinationDir = @"Microsoft.NET\Framework\v2.0.50727";
-                N_CopyDirectory(ref symlink, ref destinationDir);
+                N_CopyDirectory(ref source, ref destinationDir);
 
                 // N_CopyFile does not create its destination folder, and File.Copy fails if the
                 // folder is missing. Each folder must therefore exist before files are copied into
                 // it.
                 Directory.CreateDirectory(WinPEDirectory + @"\Microsoft.NET\Framework\v1.0.3705");
 
-                symlink = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\installutil.exe.config";
+                source = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\installutil.exe.config";
                 destinationDir = @"Microsoft.NET\Framework\v1.0.3705";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\mscormmc.cfg";
+                source = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\mscormmc.cfg";
                 destinationDir = @"Microsoft.NET\Framework\v1.0.3705";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\mscormmc.dll";
+                source = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\mscormmc.dll";
                 destinationDir = @"Microsoft.NET\Framework\v1.0.3705";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\regsvcs.exe.config";
+                source = SystemRoot + @"\Microsoft.NET\Framework\v1.0.3705\regsvcs.exe.config";
                 destinationDir = @"Microsoft.NET\Framework\v1.0.3705";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
                 Directory.CreateDirectory(WinPEDirectory + @"\Microsoft.NET\Framework\v1.1.4322");
 
-                symlink = SystemRoot + @"\Microsoft.NET\Framework\v1.1.4322\gacutil.exe.config";
+                source = SystemRoot + @"\Microsoft.NET\Framework\v1.1.4322\gacutil.exe.config";
                 destinationDir = @"Microsoft.NET\Framework\v1.1.4322";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = SystemRoot + @"\Microsoft.NET\Framework\v1.1.4322\regsvcs.exe.config";
+                source = SystemRoot + @"\Microsoft.NET\Framework\v1.1.4322\regsvcs.exe.config";
                 destinationDir = @"Microsoft.NET\Framework\v1.1.4322";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
                 // Needed before mscorees.dll is copied into mui\0409, for the same reason.
                 Directory.CreateDirectory(WinPEDirectory + @"\system32\mui\0409");
 
-                symlink = SystemRoot + @"\system32\mscoree.dll";
+                source = SystemRoot + @"\system32\mscoree.dll";
                 destinationDir = @"system32";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = SystemRoot + @"\system32\mscorier.dll";
+                source = SystemRoot + @"\system32\mscorier.dll";
                 destinationDir = @"system32";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = SystemRoot + @"\system32\mscories.dll";
+                source = SystemRoot + @"\system32\mscories.dll";
                 destinationDir = @"system32";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = SystemRoot + @"\system32\mui\0409\mscorees.dll";
+                source = SystemRoot + @"\system32\mui\0409\mscorees.dll";
                 destinationDir = @"system32\mui\0409";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
                 // These three files come from the folder holding this program, not from the host's
                 // Windows folder. If one of them is missing, the run ends in the general handler.
-                symlink = My.MyProject.Application.Info.DirectoryPath + @"\dotnetfx20.reg";
+                source = My.MyProject.Application.Info.DirectoryPath + @"\dotnetfx20.reg";
                 destinationDir = @"system32";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = My.MyProject.Application.Info.DirectoryPath + @"\dotnetfx20-install.cmd";
+                source = My.MyProject.Application.Info.DirectoryPath + @"\dotnetfx20-install.cmd";
                 destinationDir = @"system32";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
 
-                symlink = My.MyProject.Application.Info.DirectoryPath + @"\dotnetfx20-msg.exe";
+                source = My.MyProject.Application.Info.DirectoryPath + @"\dotnetfx20-msg.exe";
                 destinationDir = @"system32";
-                N_CopyFile(ref symlink, ref destinationDir);
+                N_CopyFile(ref source, ref destinationDir);
             }
             catch (System.IO.PathTooLongException e)
             {
