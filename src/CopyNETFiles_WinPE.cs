@@ -174,7 +174,7 @@ namespace CopyNETFiles_WinPE
                 destinationDir = @"system32";
                 N_CopyFile(ref source, ref destinationDir);
             }
-            catch (System.IO.PathTooLongException e)
+            catch (PathTooLongException)
             {
                 Console.WriteLine();
                 Console.WriteLine("An Error occured! The Path of a File is too long!");
@@ -226,7 +226,7 @@ namespace CopyNETFiles_WinPE
                     // "...\v2.0.50727\mscorlib.dll" becomes destination + "\mscorlib.dll".
                     File.Copy(sourceFile, destinationDirectory + @"\" + sourceFile.Substring(sourceFile.LastIndexOfAny(new char[] { '\\', '/' }) + 1), true);
                 }
-                catch (UnauthorizedAccessException e)
+                catch (UnauthorizedAccessException)
                 {
                     // Files whose names contain ".config.cch." are skipped without a message. All
                     // others are reported by full path.
@@ -262,9 +262,9 @@ namespace CopyNETFiles_WinPE
                 {
                     File.Delete(file);
                 }
-                catch (UnauthorizedAccessException e)
+                catch (UnauthorizedAccessException)
                 {
-                    File.SetAttributes(file, System.IO.File.GetAttributes(file) & ~FileAttributes.ReadOnly);
+                    File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.ReadOnly);
                     File.Delete(file);
                 }
             }
