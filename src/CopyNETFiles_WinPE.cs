@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace CopyNETFiles_WinPE
 {
@@ -45,9 +44,8 @@ namespace CopyNETFiles_WinPE
             foreach (string CommandLinePart in My.MyProject.Application.CommandLineArgs)
             {
                 string lowerCommandLineArg = CommandLinePart.ToLower();
-                // The argument is lowered first, and the comparison is binary, so "/NoPrompts"
-                // matches too.
-                if (Operators.CompareString(lowerCommandLineArg, "/noprompts", false) == 0)
+                // The argument is lowered first, so "/NoPrompts" matches too.
+                if (lowerCommandLineArg == "/noprompts")
                     DisplayPrompts = false;
                 else
                     WinPEDirectory = CommandLinePart + @"\i386";
